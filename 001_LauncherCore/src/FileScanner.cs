@@ -13,7 +13,7 @@ public sealed record VerifyReport(IReadOnlyList<FileCheck> Files)
     /// <summary>
     /// ProtectedDiffers still counts as OK, so an install can pass with such files differing.
     /// </summary>
-    public bool AllOk => Files.All(f => f.State is FileState.OK or FileState.ProtectedDiffers);
+    public bool AllOk => Files.All(f => f.State is FileState.Ok or FileState.ProtectedDiffers);
 }
 
 public sealed record RepairProgress(string Stage, string? Path, long Done, long Total);

@@ -39,7 +39,7 @@ public static class LaunchModeResolver
         {
             return new ResolvedLaunch(
                 ConnectionMode.External,
-                LaunchSource.Manifest,
+                LaunchSource.ManifestExternal,
                 check.FullPath,
                 (IReadOnlyList<string>?)launch!.External.Args?.Where(a => a is not null).ToList()
                     ?? Array.Empty<string>());

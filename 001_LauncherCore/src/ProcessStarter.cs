@@ -132,7 +132,7 @@ public sealed class GameLauncher : IGameLauncher
             // fails later still leaves the new host in the settings file.
             var portal = WtfConfig.SetPortal(install.ConfigWtfPath, realmlistHost);
             if (portal.Result == PortalResult.Error)
-                return new LaunchResult(LaunchStatus.WtfError, null, portal.Error);
+                return new LaunchResult(LaunchStatus.PortalWriteFailed, null, portal.Error);
 
             string? exe;
             if (launch?.Executable is not null)
@@ -150,7 +150,7 @@ public sealed class GameLauncher : IGameLauncher
             // In External mode the client executable may be absent. When the plan uses the
             // external patcher, its own tool is checked below.
             if (connection.Mode != ConnectionMode.External && !File.Exists(exe))
-                return new LaunchResult(LaunchStatus.MissingClient, null, "not found: " + exe);
+                return new LaunchResult(LaunchStatus.ExecutableMissing, null, "not found: " + exe);
 
             var plan = connection.Prepare(new ConnectionContext(install.Root, externalPatcherPath));
             if (!plan.Ok)
@@ -186,7 +186,7 @@ public sealed class GameLauncher : IGameLauncher
             catch (Exception ex)
             {
                 // A failed start is reported as a result instead of propagating.
-                return new LaunchResult(LaunchStatus.StartFailed, null, ex.Message);
+                return new LaunchResult(LaunchStatus.Failed, null, ex.Message);
             }
 
             // Reset the latch before the handler is hooked, so the new process can

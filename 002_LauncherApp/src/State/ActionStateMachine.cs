@@ -109,8 +109,8 @@ public static class PrimaryActionMachine
         if (i.FilesToRepair > 0)
             return new(PrimaryAction.Update, true, ClientStatus.UpdateRequired, false, false);
         // (6) Nothing to repair and the manifest disagrees.
-        var d = i.Decision?.Status ?? PlayStatus.BuildUnknown;
-        // A null Decision counts as BuildUnknown, so a client with no decision yet gets an enabled
+        var d = i.Decision?.Status ?? PlayStatus.Unknown;
+        // A null Decision counts as Unknown, so a client with no decision yet gets an enabled
         // Play with the warning, never the mismatch path.
         if (d == PlayStatus.Mismatch)
         {
@@ -122,6 +122,6 @@ public static class PrimaryActionMachine
         }
         // (7)
         return new(PrimaryAction.Play, true, ClientStatus.Ready, false,
-                   BuildUnknownWarning: d == PlayStatus.BuildUnknown);
+                   BuildUnknownWarning: d == PlayStatus.Unknown);
     }
 }

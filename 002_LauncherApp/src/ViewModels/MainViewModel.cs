@@ -215,7 +215,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Example: three ToRepair entries with one marked Ok gives 2. With no report the count is 0.
     /// </summary>
-    private int FilesToRepair => _report?.ToRepair.Count(f => f.Status != FileStatus.Ok) ?? 0;
+    private int FilesToRepair => _report?.ToRepair.Count(f => f.State != FileState.Ok) ?? 0;
 
     // ---- notice / progress / pages ---------------------------------------------------
 
@@ -544,7 +544,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             var install = _install;
             var launch = _manifest?.Launch;
             var resolved = await Task.Run(() => LaunchModeResolver.Resolve(settings, launch, install.Root));
-            if (resolved.Source == LaunchSource.Unavailable)
+            if (resolved.Source == LaunchSource.Unconfigured)
             {
                 SetNotice(new LocText("launch.external_not_set"), error: true);
                 return;
@@ -556,7 +556,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             // A manifest-provided tool the user has not enabled is skipped — say so, the
             // client still starts.
             if (r.Status == LaunchStatus.Started
-                && resolved.Source == LaunchSource.Manifest
+                && resolved.Source == LaunchSource.Direct
                 && resolved.ManifestRejection != ExternalRejection.None)
             {
                 // Returns before the generic message. The finally block still clears _launching.
@@ -583,7 +583,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         LaunchStatus.AlreadyRunning => new LocText("launch.already_running"),
         LaunchStatus.ExecutableMissing => new LocText("launch.exe_missing"),
         LaunchStatus.PortalWriteFailed => new LocText("launch.portal_failed", ("error", r.Error ?? "")),
-        LaunchStatus.HelperFailed => new LocText("launch.connection_failed", ("error", r.Error ?? "")),
+        LaunchStatus.ConnectionFailed => new LocText("launch.connection_failed", ("error", r.Error ?? "")),
         _ => new LocText("launch.failed", ("error", r.Error ?? "")),
     };
 
@@ -652,10 +652,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (host != null && WtfConfig.IsValidHost(host))
         {
             var portal = WtfConfig.SetPortal(install.ConfigWtfPath, host);
-            SetNotice(portal.Result == PortalResult.Failed
+            SetNotice(portal.Result == PortalResult.Error
                 ? new LocText("folder.portal_failed", ("error", portal.Error ?? ""))
                 : new LocText("folder.set_portal", ("path", install.Root)),
-                error: portal.Result == PortalResult.Failed);
+                error: portal.Result == PortalResult.Error);
         }
         else
         {
@@ -798,7 +798,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 _report = null;
                 SetNotice(new LocText("verify.repaired", ("count", result.Replaced.Count)));
                 break;
-            case RepairOutcome.AlreadyOk:
+            case RepairOutcome.NothingToDo:
                 _report = null;
                 SetNotice(new LocText("verify.ok"));
                 break;
@@ -1082,15 +1082,15 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // Decision is passed as null without an install, so the machine never weighs a mismatch
         // for a client that isn't there.
         var inputs = new ActionInputs(
-            ClientPresent: _install != null,
+            ClientFound: _install != null,
             BaseClientAvailable: !string.IsNullOrWhiteSpace(_manifest?.BaseClient?.Url),
             Phase: _phase,
             FilesToRepair: FilesToRepair,
             Decision: _install == null ? null : Decision,
-            MismatchOverridden: _mismatchOverride,
+            MismatchOverride: _mismatchOverride,
             GameRunning: S.Game.IsRunning,
-            LaunchInProgress: _launching,
-            LauncherUpdateRequired: LauncherUpdateRequired);
+            Launching: _launching,
+            LauncherOutdated: LauncherUpdateRequired);
 
         _state = PrimaryActionMachine.Decide(inputs);
         RefreshAll();
