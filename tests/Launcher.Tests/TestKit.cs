@@ -278,6 +278,9 @@ public sealed class TestPlatform : IPlatform
     public string? PickedFolder { get; set; }
     public string? PickedFile { get; set; }
 
+    /// <summary>Runs before each posted action, e.g. to cancel from a progress report.</summary>
+    public Action? BeforePost { get; set; }
+
     public bool OpenUrl(string url)
     {
         if (string.IsNullOrWhiteSpace(url)) return false;
@@ -291,7 +294,11 @@ public sealed class TestPlatform : IPlatform
 
     public string? PickFile(string title, string filter, string? initialDirectory) => PickedFile;
 
-    public void Post(Action action) => action();
+    public void Post(Action action)
+    {
+        BeforePost?.Invoke();
+        action();
+    }
 }
 
 /// <summary>The launcher as Composition joins it, over the fake portal and a temp folder.</summary>

@@ -55,7 +55,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         ChooseFolderCommand = Track(new AsyncRelayCommand(ChooseFolderAsync, () => IsIdle));
         // _install! relies on CanExecute requiring an install.
         OpenFolderCommand = Track(new RelayCommand(() => S.Platform.OpenFolder(_install!.Root), () => _install != null));
-        VerifyCommand = Track(new AsyncRelayCommand(() => RunVerifyAsync(true, false), () => _install != null && IsIdle));
+        VerifyCommand = Track(new AsyncRelayCommand(() => RunVerifyAsync(false, false), () => _install != null && IsIdle));
         // Enabled only while a verify or repair holds _opCts. Self-update uses _life and is not
         // cancelled here.
         CancelCommand = Track(new RelayCommand(() => _opCts?.Cancel(), () => _opCts != null));
