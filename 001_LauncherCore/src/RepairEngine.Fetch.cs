@@ -28,9 +28,7 @@ public sealed partial class RepairEngine
             {
                 // HttpClient does not serve file://: read the local file from the same offset.
                 source = new FileStream(uri.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, useAsync: true);
-                source.Seek(Math.Min(offset, source.Length), SeekOrigin.Begin);
-                if (source.Position != offset)
-                    offset = 0;
+                source.Seek(offset, SeekOrigin.Begin);
             }
             else
             {

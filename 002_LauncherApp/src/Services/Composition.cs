@@ -14,8 +14,7 @@ public static class Composition
         var dataDir = Path.GetDirectoryName(settings.Path)!;
 
         IPortalApi api = config.IsConfigured
-            ? new PortalApiClient(new HttpClient { Timeout = TimeSpan.FromSeconds(30) }, config.PortalBaseUrl!,
-                config.CreateManifestVerifier())
+            ? new PortalApiClient(new HttpClient(), config.PortalBaseUrl!, config.CreateManifestVerifier())
             : new UnconfiguredPortalApi(config.Error);
         var game = new GameLauncher();
         // Client files can be large: the download itself has no time limit, cancel ends it.
