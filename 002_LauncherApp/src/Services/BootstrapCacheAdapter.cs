@@ -3,9 +3,16 @@ using Launcher.Core;
 namespace Launcher.App.Services;
 
 /// <summary>Core's <see cref="BootstrapCache"/> behind the App's cache interface.</summary>
-public sealed class BootstrapCacheAdapter(BootstrapCache cache) : IBootstrapCache
+public sealed class BootstrapCacheAdapter : IBootstrapCache
 {
-    public Bootstrap? Load() => cache.Load();
+    private readonly BootstrapCache _cache;
 
-    public void Save(Bootstrap bootstrap) => cache.Save(bootstrap);
+    public BootstrapCacheAdapter(BootstrapCache cache)
+    {
+        _cache = cache;
+    }
+
+    public Bootstrap? Load() => _cache.Load();
+
+    public void Save(Bootstrap bootstrap) => _cache.Save(bootstrap);
 }

@@ -6,10 +6,17 @@ namespace Launcher.App.Services;
 /// The portal of a launcher whose config names none: every call fails with
 /// <c>not_configured</c>, so the shell goes offline and the gate says why.
 /// </summary>
-public sealed class UnconfiguredPortalApi(string? reason) : IPortalApi
+public sealed class UnconfiguredPortalApi : IPortalApi
 {
+    private readonly string? _reason;
+
+    public UnconfiguredPortalApi(string? reason)
+    {
+        _reason = reason;
+    }
+
     private Exception Fail() =>
-        new PortalApiException("not_configured", 0, reason ?? "no portal is configured");
+        new PortalApiException("not_configured", 0, _reason ?? "no portal is configured");
 
     public Task<Bootstrap> GetBootstrapAsync(string lang, CancellationToken ct = default) => throw Fail();
 
