@@ -20,6 +20,8 @@ public class AppRulesTests
 
         var running = PrimaryActionMachine.Decide(all);
         Assert.Equal((PrimaryAction.Running, false), (running.Action, running.Enabled));
+        var launching = PrimaryActionMachine.Decide(all with { GameRunning = false, Launching = true });
+        Assert.Equal((PrimaryAction.Running, false), (launching.Action, launching.Enabled));
         var busy = PrimaryActionMachine.Decide(all with { GameRunning = false });
         Assert.Equal((PrimaryAction.Working, "action.downloading"), (busy.Action, busy.LabelKey));
         var outdated = all with { GameRunning = false, Phase = OperationPhase.Idle };

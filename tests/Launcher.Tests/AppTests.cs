@@ -137,13 +137,15 @@ public class AppTests
         Assert.Equal("folder.invalid", main.Notice?.Key);
         Assert.Null(main.Install);
 
+        // the chosen folder is verified at once: its damaged file is offered for update
         var root = TestClient.Create(t.Dir);
+        File.WriteAllText(Path.Combine(root, "_retail_", "Data", "patch.dat"), "damaged");
         t.Platform.PickedFolder = root;
         await main.ChooseFolderCommand.ExecuteAsync(null);
         Assert.Equal("folder.set_portal", main.Notice?.Key);
         Assert.Equal(root, t.Settings.Load().ClientPath);
         Assert.Equal("SET portal \"logon.test\"\n", File.ReadAllText(Path.Combine(root, "_retail_", "WTF", "Config.wtf")));
-        Assert.Equal(PrimaryAction.Play, main.State.Action);
+        Assert.Equal(PrimaryAction.Update, main.State.Action);
     }
 
     [Fact]
@@ -187,6 +189,14 @@ public class AppTests
         var main = await t.MainAsync();
         Assert.Equal(PrimaryAction.Update, main.State.Action);
 
+        // a repair that rolls back keeps Update offered
+        var patch = t.Portal.Files["_retail_/Data/patch.dat"];
+        t.Portal.Files.Remove("_retail_/Data/patch.dat");
+        await main.PrimaryCommand.ExecuteAsync(null);
+        Assert.Equal("verify.rolled_back", main.Notice?.Key);
+        Assert.Equal(PrimaryAction.Update, main.State.Action);
+        t.Portal.Files["_retail_/Data/patch.dat"] = patch;
+
         await main.PrimaryCommand.ExecuteAsync(null);
         Assert.Equal("verify.repaired", main.Notice?.Key);
         Assert.Equal(2, main.Notice?.Arg("count"));
@@ -210,6 +220,26 @@ public class AppTests
         await TestApp.Until(() => File.Exists(launched) && File.ReadAllText(launched).Length > 0);
         Assert.Equal("-console", File.ReadAllText(launched).Trim());
         await TestApp.Until(() => main.State.Action == PrimaryAction.Play);
+    }
+
+    [Fact]
+    public async Task A9_play_says_when_external_has_no_tool_and_when_the_servers_tool_is_skipped()
+    {
+        using var t = new TestApp();
+        var root = t.WithClient();
+        t.Settings.Save(new LauncherSettings { ClientPath = root, LaunchMode = LaunchMode.External });
+        var manifest = TestClient.Manifest(t.Portal.Files, FakePortal.Mirror);
+        manifest["launch"]!["external"] = new JsonObject { ["path"] = "tools/patch.exe", ["sha256"] = new string('a', 64) };
+        t.Portal.Manifest = TestKeys.Sign(manifest);
+        var main = await t.MainAsync();
+
+        await main.PrimaryCommand.ExecuteAsync(null);
+        Assert.Equal(("launch.external_not_set", true), (main.Notice?.Key, main.NoticeIsError));
+
+        t.App.Settings.LaunchMode = LaunchMode.Auto;
+        await main.PrimaryCommand.ExecuteAsync(null);
+        Assert.Equal("launch.server_tool_skipped", main.Notice?.Key);
+        await TestApp.Until(() => File.Exists(Path.Combine(root, "_retail_", "launched.txt")));
     }
 
     [Fact]
@@ -252,6 +282,17 @@ public class AppTests
         settings.SaveCommand.Execute(null);
         Assert.Equal("launch_settings.path_required", settings.Error?.Key);
         Assert.True(settings.IsOpen);
+        // a relative path, a program that is not an .exe and a missing one are refused
+        foreach (var bad in new[]
+        {
+            Path.GetRelativePath(Environment.CurrentDirectory, t.Dir.Write("tools/relative.exe", "tool")),
+            t.Dir.Write("tools/connect.bat", "tool"), t.Dir["tools/missing.exe"],
+        })
+        {
+            settings.ExternalPath = bad;
+            settings.SaveCommand.Execute(null);
+            Assert.Equal("launch_settings.path_invalid", settings.Error?.Key);
+        }
 
         settings.IsDirect = true;
         t.Platform.PickedFile = t.Dir.Write("tools/connect.exe", "tool");

@@ -23,9 +23,7 @@ public class RepairTests
         dir.Write("Game/" + Common, new byte[Server[Common].Length]);
         File.Delete(dir["Game/" + Patch]);
         var manifest = ManifestFor(FakePortal.Mirror);
-        var partialDir = Path.Combine(root, RepairEngine.StagingDirName, RepairEngine.PartialDirName);
-        Directory.CreateDirectory(partialDir);
-        File.WriteAllBytes(RepairEngine.PartialPath(partialDir, manifest.Files[0]), Server[Common][..1000]);
+        WritePartial(root, manifest, Server[Common][..1000]);
         var http = new Mirrors();
         var engine = new RepairEngine(new HttpClient(http));
 
@@ -40,6 +38,33 @@ public class RepairTests
         Assert.Equal([1000L], http.RangesFor(Common));
         Assert.Equal([(long?)null], http.RangesFor(Patch));
         Assert.False(Directory.Exists(Path.Combine(root, RepairEngine.StagingDirName)));
+    }
+
+    [Fact]
+    public async Task C5_a_whole_file_answer_starts_the_partial_over_and_a_file_mirror_resumes_it()
+    {
+        using var dir = new TempDir();
+        var root = TestClient.Create(dir, "Whole");
+        dir.Write("Whole/" + Common, "old common");
+        var manifest = ManifestFor(Bad);
+        WritePartial(root, manifest, new byte[1000]);
+        var http = new Mirrors { Faults = { ["bad.test"] = Fault.Whole } };
+        var engine = new RepairEngine(new HttpClient(http));
+        var result = await engine.RepairAsync(root, manifest, await engine.VerifyAsync(root, manifest));
+        Assert.Equal(RepairOutcome.Repaired, result.Outcome);
+        Assert.Equal([1000L], http.RangesFor(Common));
+        Assert.Equal(Server[Common], File.ReadAllBytes(Path.Combine(root, Common)));
+
+        // The local mirror's first bytes are wrong, so only a read from the partial's length repairs.
+        root = TestClient.Create(dir, "Local");
+        dir.Write("Local/" + Common, "old common");
+        WritePartial(root, manifest, Server[Common][..1000]);
+        dir.Write("mirror/" + Common, [.. new byte[1000], .. Server[Common][1000..]]);
+        manifest = manifest with { Mirrors = [new Uri(dir["mirror"] + "/").AbsoluteUri] };
+        engine = new RepairEngine(new HttpClient(http), new RepairEngineOptions { AllowInsecureSources = true });
+        result = await engine.RepairAsync(root, manifest, await engine.VerifyAsync(root, manifest));
+        Assert.Equal(RepairOutcome.Repaired, result.Outcome);
+        Assert.Equal(Server[Common], File.ReadAllBytes(Path.Combine(root, Common)));
     }
 
     [Fact]
@@ -71,7 +96,7 @@ public class RepairTests
     }
 
     [Fact]
-    public async Task C5_repair_never_replaces_a_protected_file_and_rolls_back_a_failed_swap()
+    public async Task C5_repair_never_replaces_a_protected_file_and_rolls_back_a_failed_or_interrupted_swap()
     {
         using var dir = new TempDir();
         var root = TestClient.Create(dir);
@@ -93,20 +118,31 @@ public class RepairTests
         Assert.Equal([Patch], result.Replaced);
         Assert.Equal("SET portal \"mine\"\n", File.ReadAllText(config));
 
-        // A fault before the second swap puts the first file back as it was.
+        // A fault before the second swap puts the first file back as it was; a copy of the
+        // tree taken at that moment, as a crash leaves it, is put back at the next verify.
         using var faulty = new TempDir();
         root = TestClient.Create(faulty);
         faulty.Write("Game/" + Common, "old common");
         faulty.Write("Game/" + Patch, "old patch");
         var before = Snapshot(root);
+        var crashed = faulty["Crashed"];
         manifest = ManifestFor(FakePortal.Mirror);
         engine = new RepairEngine(new HttpClient(new FakePortal()))
         {
-            FaultHook = (stage, i) => { if (stage == "swap" && i == 1) throw new IOException("disk removed"); },
+            FaultHook = (stage, i) =>
+            {
+                if (stage != "swap" || i != 1) return;
+                foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+                    faulty.Write(Path.Combine("Crashed", Path.GetRelativePath(root, file)), File.ReadAllBytes(file));
+                throw new IOException("disk removed");
+            },
         };
         result = await engine.RepairAsync(root, manifest, await engine.VerifyAsync(root, manifest));
         Assert.Equal(RepairOutcome.RolledBack, result.Outcome);
         Assert.Equal(before, Snapshot(root));
+        Assert.NotEqual(before, Snapshot(crashed));
+        await new RepairEngine(new HttpClient(new FakePortal())).VerifyAsync(crashed, manifest);
+        Assert.Equal(before, Snapshot(crashed));
     }
 
     [Fact]
@@ -125,6 +161,13 @@ public class RepairTests
         var refused = await Assert.ThrowsAsync<RepairRefusedException>(() => running.VerifyAsync(root, manifest));
         Assert.Equal(RepairOutcome.GameRunning, refused.Outcome);
         Assert.Equal(RepairOutcome.GameRunning, (await running.RepairAsync(root, manifest, report)).Outcome);
+        // A process known only by the client's name refuses while the client exe is in use.
+        RepairEngine ByName(bool inUse) => new(new HttpClient(portal), new RepairEngineOptions
+        {
+            Processes = new Listed(new RunningProcessInfo(4242, "Wow.exe", null)), FileInUse = new InUse(inUse),
+        });
+        Assert.Equal(RepairOutcome.GameRunning, (await ByName(true).RepairAsync(root, manifest, report)).Outcome);
+        await ByName(false).VerifyAsync(root, manifest);
 
         // Needed: both downloads, the old copy kept until commit, and the margin.
         var needed = Server[Common].Length + Server[Patch].Length + "old common".Length + 100L;
@@ -144,6 +187,14 @@ public class RepairTests
         var json = TestClient.Manifest(Server, FakePortal.Mirror);
         json["mirrors"] = new JsonArray(mirrors.Select(m => (JsonNode)m).ToArray());
         return ManifestValidator.Parse(json.ToJsonString());
+    }
+
+    /// <summary>A resumable download of the manifest's first file, as an interrupted run leaves it.</summary>
+    private static void WritePartial(string root, ClientManifest manifest, byte[] bytes)
+    {
+        var partialDir = Path.Combine(root, RepairEngine.StagingDirName, RepairEngine.PartialDirName);
+        Directory.CreateDirectory(partialDir);
+        File.WriteAllBytes(RepairEngine.PartialPath(partialDir, manifest.Files[0]), bytes);
     }
 
     /// <summary>Repairs a client whose patch.dat is missing from mirrors bad.test and other.test.</summary>
@@ -166,11 +217,22 @@ public class RepairTests
         .Where(p => !Path.GetRelativePath(root, p).StartsWith(RepairEngine.StagingDirName, StringComparison.Ordinal))
         .ToDictionary(p => Path.GetRelativePath(root, p), p => Convert.ToBase64String(File.ReadAllBytes(p)));
 
-    private enum Fault { None, Corrupt, Error, Short }
+    /// <summary>Whole answers a range request with 200 and the whole file.</summary>
+    private enum Fault { None, Corrupt, Error, Short, Whole }
 
     private sealed class FreeSpace(long bytes) : IFreeSpaceProbe
     {
         public long? AvailableBytes(string path) => bytes;
+    }
+
+    private sealed class Listed(params RunningProcessInfo[] processes) : IProcessLister
+    {
+        public IReadOnlyList<RunningProcessInfo> List() => processes;
+    }
+
+    private sealed class InUse(bool inUse) : IFileInUseProbe
+    {
+        public bool? IsInUse(string path) => inUse;
     }
 
     /// <summary>The fake portal behind any host, with a fault per host, noting each file request's range.</summary>
@@ -194,8 +256,9 @@ public class RepairTests
             var fault = Faults.GetValueOrDefault(uri.Host);
             if (fault == Fault.Error)
                 return new HttpResponseMessage(HttpStatusCode.InternalServerError);
+            if (fault == Fault.Whole) request.Headers.Range = null;
             var response = await base.SendAsync(request, ct);
-            if (fault == Fault.None) return response;
+            if (fault is Fault.None or Fault.Whole) return response;
             var bytes = await response.Content.ReadAsByteArrayAsync(ct);
             response.Content = new ByteArrayContent(fault == Fault.Corrupt
                 ? bytes.Select(b => (byte)~b).ToArray()

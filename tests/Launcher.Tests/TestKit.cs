@@ -157,6 +157,9 @@ public sealed class FakePortal : HttpMessageHandler
     /// <summary>Every request fails like an unreachable host.</summary>
     public bool Down { get; set; }
 
+    /// <summary>A path, as in <see cref="Requests"/>, that answers 500.</summary>
+    public string? Broken { get; set; }
+
     public List<string> Requests { get; } = [];
 
     public int Count(string pathStart)
@@ -183,6 +186,7 @@ public sealed class FakePortal : HttpMessageHandler
         if (Down) throw new HttpRequestException("connection refused");
 
         var path = uri.AbsolutePath.TrimStart('/');
+        if (path == Broken) return Error(HttpStatusCode.InternalServerError, "server_error");
         if (path.StartsWith("files/", StringComparison.Ordinal))
             return ServeFile(Uri.UnescapeDataString(path["files/".Length..]), request);
 
