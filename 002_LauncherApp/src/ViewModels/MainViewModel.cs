@@ -724,9 +724,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             }
 
             _report = report;
-            // Counts every entry in ToRepair. FilesToRepair counts only entries whose status is
-            // not Ok.
-            var toRepair = report.ToRepair.Count();
+            // The same count as the status line: entries in ToRepair whose status is not Ok.
+            var toRepair = FilesToRepair;
 
             if (toRepair == 0)
             {
@@ -760,7 +759,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         // With no usable report, the repair runs as a verify with repair: true, which repairs
         // whatever that verify finds.
-        if (_report == null || !_report.ToRepair.Any() || _install is null || _manifest is null)
+        if (_report == null || FilesToRepair == 0 || _install is null || _manifest is null)
         {
             await RunVerifyAsync(repair: true, quiet: false);
             return;
