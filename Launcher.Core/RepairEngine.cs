@@ -453,7 +453,7 @@ public sealed partial class RepairEngine : IRepairEngine
 
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            Path.GetFileNameWithoutExtension("Wow.exe"),
+            Path.GetFileNameWithoutExtension(ClientLocator.ClientExe),
         };
         if (manifest.Launch?.Executable is { Length: > 0 } exe)
             names.Add(Path.GetFileNameWithoutExtension(exe.Replace('/', Path.DirectorySeparatorChar)));
@@ -531,8 +531,8 @@ public sealed partial class RepairEngine : IRepairEngine
         var paths = new List<string?>
         {
             ClientLocator.ResolveInside(root, manifest.Launch?.Executable),
-            Path.Combine(root, "_retail_", "Wow.exe"),
-            Path.Combine(root, "Wow.exe"),
+            Path.Combine(root, ClientLocator.RetailDir, ClientLocator.ClientExe),
+            Path.Combine(root, ClientLocator.ClientExe),
         };
         foreach (var p in paths)
         {

@@ -87,7 +87,7 @@ namespace Launcher.Core
                 if (!written) result.Add(setLine);
 
                 var backupMade = false;
-                var backupPath = configPath + ".bak";
+                var backupPath = configPath + BackupSuffix;
                 // An existing .bak is never overwritten, so it keeps the earliest saved copy. A
                 // newly created config gets no backup.
                 if (!File.Exists(backupPath))
@@ -103,14 +103,14 @@ namespace Launcher.Core
             {
                 // TryDelete swallows its own errors, so the original exception message is the one
                 // returned.
-                TryDelete(configPath + ".tmp");
+                TryDelete(configPath + TempSuffix);
                 return new PortalOutcome(PortalResult.Error, false, ex.Message);
             }
         }
 
         private static void AtomicWrite(string configPath, string content, bool exists, Action<string>? beforeSwap)
         {
-            var tmp = configPath + ".tmp";
+            var tmp = configPath + TempSuffix;
             // A leftover temp file may carry attributes such as read-only; resetting them lets
             // FileMode.Create overwrite it.
             if (File.Exists(tmp)) File.SetAttributes(tmp, FileAttributes.Normal);

@@ -421,8 +421,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     /// <summary>The user-facing message for a manifest trust failure — actionable, never "update failed".</summary>
     public static LocText TrustMessage(string code) => code switch
     {
-        "manifest_unsigned" => new LocText("manifest.unsigned"),
-        "manifest_no_key" => new LocText("manifest.no_key"),
+        ManifestSignatureVerifier.UnsignedCode => new LocText("manifest.unsigned"),
+        ManifestSignatureVerifier.NoKeyCode => new LocText("manifest.no_key"),
         _ => new LocText("manifest.bad_signature"),
     };
 
