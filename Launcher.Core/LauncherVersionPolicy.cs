@@ -20,9 +20,9 @@ public static class LauncherVersionPolicy
         if (!string.IsNullOrWhiteSpace(inBootstrap))
             return inBootstrap.Trim();
 
-        var inManifest = b.Launcher?.MinVersion;
-        if (!string.IsNullOrWhiteSpace(inManifest))
-            return inManifest.Trim();
+        var inLauncherEntry = b.Launcher?.MinVersion;
+        if (!string.IsNullOrWhiteSpace(inLauncherEntry))
+            return inLauncherEntry.Trim();
 
         return null;
     }

@@ -100,7 +100,7 @@ public sealed class AppViewModel : ObservableObject
 
 	/* Generic title until a bootstrap names the site; a loaded bootstrap owns the title from then on. */
 	public string Title =>
-		Bootstrap?.SiteName is { Length: > 0 } site ? Loc.Get("app.title_site", ("site", site!)) : Loc["app.title"];
+		Bootstrap?.SiteName is { Length: > 0 } site ? Loc.Get("app.title_site", ("site", site)) : Loc["app.title"];
 
 	public async Task StartAsync()
 	{
